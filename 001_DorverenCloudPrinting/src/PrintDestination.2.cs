@@ -1,0 +1,84 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using System.Printing;
+
+namespace Dorveren.Cloud.Printing
+{
+	internal class PrintDestinationInfo<T> where T : PrintDestination
+	{
+		public List<PrintItem> PendingItems { get; private set; }
+
+		public T PrintDestination { get; set; }
+
+		public Task RunningTask { get; set; }
+
+		public bool IsEnabled { get; set; }
+
+		/// <summary>
+		/// C'tor.
+		/// </summary>
+		/// <param name="printDestination">The Printer or FileShare associated with this PrintDestinationInfo. May be null (if the associated Printer or FileShare is not available).</param>
+		public PrintDestinationInfo(T printDestination, bool isEnabled)
+		{
+			// Starts empty and is never replaced, so callers can add items without a null check.
+			this.PendingItems = new List<PrintItem>();
+			this.PrintDestination = printDestination;
+			this.IsEnabled = isEnabled;
+		}
+	}
+
+	internal class PrinterInfo : PrintDestinationInfo<Printer>
+	{
+		public PrinterInfo(Printer printer, bool isEnabled) : base(printer, isEnabled)
+		{
+		}
+
+		public bool IsAvailable()
+		{
+			// Only NotAvailable or a missing printer counts as unavailable; Error, Offline and
+			// ServerUnknown still count as available here.
+			return this.PrintDestination != null && 
+				   this.PrintDestination.Status != PrintQueueStatus.NotAvailable;
+		}
+
+		/// <summary>
+		/// A printer is online unless its PrintQueueStatus is Error, NotAvailable, Offline or ServerUnknown.
+		/// </summary>
+		public bool IsOnline()
+		{
+			if (this.PrintDestination == null)
+				return false;
+
+			PrintQueueStatus status = this.PrintDestination.Status;
+			// The switch compares the whole status value, so a status that combines one of these
+			// flags with another flag falls to default and reads as online.
+			switch (status)
+			{
+				case PrintQueueStatus.Error:
+				case PrintQueueStatus.NotAvailable:
+				case PrintQueueStatus.Offline:
+				case PrintQueueStatus.ServerUnknown:
+					return false;
+				default:
+					return true;
+			}
+		}
+	}
+
+	internal class FileShareInfo : PrintDestinationInfo<FileShare>
+	{
+		public FileShareInfo(FileShare fileShare, bool isEnabled) : base(fileShare, isEnabled)
+		{
+		}
+
+		public bool IsAvailable()
+		{
+			if (this.PrintDestination == null)
+				return false;
+			// Status is held as text, so it is matched against the enum name case-insensitively;
+			// any other text, including empty, counts as unavailable.
+			return this.PrintDestination.Status.Equals(FileShareAvailabilityStatus.Available.ToString(), StringComparison.InvariantCultureIgnoreCase);
+		}
+	}
+}

@@ -1,0 +1,20 @@
+using System.ServiceProcess;
+
+namespace Dorveren.Cloud.Printing
+{
+    static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        static void Main()
+        {
+            ServiceBase[] ServicesToRun;
+            ServicesToRun = new ServiceBase[]
+            {
+                new CloudPrintingService()
+            };
+            ServiceBase.Run(ServicesToRun);
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Dorveren.LN.WebClient.Dll {
+    using System.Runtime.CompilerServices;
+
+    internal class NamespaceDoc {
+    }
+}

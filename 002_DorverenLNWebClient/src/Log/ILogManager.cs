@@ -1,0 +1,10 @@
+namespace Dorveren.LN.WebClient.Log
+{
+    /// <summary>
+    /// Hands out loggers keyed by the type given as T.
+    /// </summary>
+    public interface ILogManager
+    {
+        ILogger GetLogger<T>();
+    }
+}
