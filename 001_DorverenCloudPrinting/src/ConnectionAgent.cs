@@ -732,7 +732,7 @@ namespace Dorveren.Cloud.Printing
                 // Opening with FileShare.None fails while another process holds the file open.
                 // Files still being written are skipped and picked up again on a later poll.
                 // Append mode leaves the contents unchanged.
-                using (File.Open (file, FileMode.Append, FileAccess.Write, FileShare.None))
+                using (File.Open (file, FileMode.Append, FileAccess.Write, System.IO.FileShare.None))
                 {
                     // File is not locked by another process, if reached here
                     return false;

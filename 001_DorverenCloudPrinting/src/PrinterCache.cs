@@ -19,7 +19,8 @@ namespace Dorveren.Cloud.Printing
              // Dictionary is unsynchronized; a null path throws ArgumentNullException.
              if (! printers.TryGetValue(uncPath, out printer))
              {
-                 printer = new Printer(uncPath);
+                 printer = new Printer();
+                 printer.Initialize(uncPath);
                  // Lookups are case-sensitive, so differently cased paths get separate printers.
                  printers[uncPath] = printer;
              }

@@ -1,5 +1,7 @@
 using System.ServiceProcess;
 
+[assembly: log4net.Config.XmlConfigurator(Watch = true)]
+
 namespace Dorveren.Cloud.Printing
 {
     static class Program

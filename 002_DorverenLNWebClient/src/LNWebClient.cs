@@ -30,7 +30,7 @@ namespace Dorveren.LN.WebClient
 
                 switch (this.Authentication)
                 {
-                    case AuthenticationType.Windows:
+                    case AuthenticationType.BASIC:
                         // check if mandatory
                         checkMandatoryProperty(this.User, "User");
                         checkMandatoryProperty(this.Password, "Password");
@@ -194,20 +194,18 @@ namespace Dorveren.LN.WebClient
                 }
                 // even if there is an error the body is sent back
 
-                using (Stream stream = await respContent.ReadAsStreamAsync())
+                Stream stream = await respContent.ReadAsStreamAsync();
+                if (Logger.IsInfoEnabled)
                 {
-                    if (Logger.IsInfoEnabled)
-                    {
-                        Logger.Info("Execute BDE response:'" + bdeName + "' method:'" + bdeMethod + "' returnValue:" + bdeErrorCode);
-                        // Logging reads the response stream and seeks back, so the stream must
-                        // support seeking for BDEResponse to see the data.
-                        Logger.Info(ToPrettyXml(stream));
-                    }
-                    // The stream is disposed when this block exits, so BDEResponse must read what
-                    // it needs in its constructor.
-                    var ret = new Bde.BDEResponse(stream, bdeErrorCode);
-                    return ret;
+                    Logger.Info("Execute BDE response:'" + bdeName + "' method:'" + bdeMethod + "' returnValue:" + bdeErrorCode);
+                    // Logging reads the response stream and seeks back, so the stream must
+                    // support seeking for BDEResponse to see the data.
+                    Logger.Info(ToPrettyXml(stream));
                 }
+                // The stream stays open: BDEWebClient reads the response from it after this
+                // returns.
+                var ret = new Bde.BDEResponse(stream, bdeErrorCode);
+                return ret;
             }
             // Only InternalServerError carries an XML error body; every other failure is raised by
             // EnsureSuccessStatusCode, so the final null return is not reached in practice.

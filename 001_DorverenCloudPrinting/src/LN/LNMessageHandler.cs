@@ -67,7 +67,7 @@ namespace Dorveren.Cloud.Printing.LN
 
         /// <summary>
         /// Sends a print message through the remote DLL function; the reply comes back in the
-        /// BothSidesOut result parameter.
+        /// INOUT result parameter.
         /// </summary>
         public virtual async Task<V> SendMessageAsync<T, V>(T request)
             where T : LNRequest
@@ -77,7 +77,7 @@ namespace Dorveren.Cloud.Printing.LN
             try
             {
                 CallInfo<T> arg0 = new CallInfo<T>(request);
-                CallResult<V> arg1 = new CallResult<V>() { Scope = ParameterScope.BothSidesOut };
+                CallResult<V> arg1 = new CallResult<V>() { Scope = ParameterScope.INOUT };
                 // Opening happens on every call, so each send also works after a close.
                 await connection.OpenConnectionAsync();
 
@@ -102,7 +102,7 @@ namespace Dorveren.Cloud.Printing.LN
             try
             {
                 CallInfo<T> arg0 = new CallInfo<T>(request);
-                CallResult<V> arg1 = new CallResult<V>() { Scope = ParameterScope.BothSidesOut };
+                CallResult<V> arg1 = new CallResult<V>() { Scope = ParameterScope.INOUT };
                 await connection.OpenConnectionAsync();
 
                 await connection.ExecuteDLLFunctionAsync(
