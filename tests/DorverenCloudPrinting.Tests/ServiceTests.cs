@@ -4,6 +4,7 @@ using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.ServiceModel;
 using System.ServiceProcess;
 using Adapter4Erp.impl.util.encryption;
@@ -14,6 +15,11 @@ namespace DorverenCloudPrinting.Tests
 {
     public class ServiceTests
     {
+        private const int SIGTERM = 15;
+
+        [DllImport("libc")]
+        private static extern int kill(int pid, int signal);
+
         private static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(CloudPrintingService).Assembly.EscapedCodeBase).LocalPath);
 
         private static LNConnectionData Basic(TestServer server, string password = TestServer.Password)
@@ -68,7 +74,7 @@ namespace DorverenCloudPrinting.Tests
                     }
                     finally
                     {
-                        Process.Start("kill", "-TERM " + service.Id).WaitForExit();
+                        Assert.Equal(0, kill(service.Id, SIGTERM));
                     }
                     Assert.True(service.WaitForExit(20000));
                     Assert.Contains("Stopping CloudPrintingAgent completed", File.ReadAllText(log));
