@@ -15,8 +15,6 @@ namespace Dorveren.Cloud.Printing
 
         List<PrintDestination> GetAvailablePrintDestinations();
 
-        void UploadPrinters(ref string message);
-
         void AgentInactive();
 
         PrintItem DownloadPrintItem(PrintItemID id);

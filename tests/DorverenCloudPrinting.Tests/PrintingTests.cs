@@ -65,12 +65,15 @@ namespace DorverenCloudPrinting.Tests
                 File.SetLastWriteTimeUtc(first, DateTime.UtcNow.AddMinutes(-10));
                 Assert.Single(retriever.GetAvailablePrintItems(printers));
                 File.WriteAllText(second, "second");
-                Assert.Equal(2, retriever.GetAvailablePrintItems(printers).Count);
+                List<PrintItem> items = retriever.GetAvailablePrintItems(printers);
+                Assert.Equal(2, items.Count);
                 File.SetLastWriteTimeUtc(first, DateTime.UtcNow.AddMinutes(10));
 
                 Run(connection, () => server.Status(second).Contains("status=done"));
                 Assert.Contains("status=done", server.Status(first));
                 Assert.Equal(new[] { "first", "second" }, Jobs(spool));
+                // an item runs once: LN refuses in.progress for an item that is no longer new
+                Assert.False(retriever.ChangeItemStatus(items[0].ID, ItemStatus.InProgress));
             }
         }
 
@@ -251,10 +254,6 @@ namespace DorverenCloudPrinting.Tests
             public List<PrintDestination> GetAvailablePrintDestinations()
             {
                 return new List<PrintDestination>();
-            }
-
-            public void UploadPrinters(ref string message)
-            {
             }
 
             public void AgentInactive()

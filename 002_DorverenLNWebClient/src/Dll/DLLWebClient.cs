@@ -14,13 +14,14 @@ namespace Dorveren.LN.WebClient.Dll {
     /// &lt;dllcall dll="ottstpmobile" function="get.last.locn"&gt;
     ///   &lt;return dt="int" scope="in"&gt;0&lt;/return&gt;          (only when the call has a ReturnValue)
     ///   &lt;parameter dt="string" dims="6" scope="in"&gt;mobile&lt;/parameter&gt;
-    ///   &lt;parameter ct="elements" scope="inout"&gt;&lt;someRequest&gt;...&lt;/someRequest&gt;&lt;/parameter&gt;
+    ///   &lt;parameter ct="elements" scope="in"&gt;&lt;someRequest&gt;...&lt;/someRequest&gt;&lt;/parameter&gt;
+    ///   &lt;parameter ct="elements" scope="inout" /&gt;
     /// &lt;/dllcall&gt;
     /// </code>
     /// Reply: the return value, then one parameter element for every OUT or INOUT parameter of the
     /// call, in call order, each with the attributes it was sent with:
     /// <code>
-    /// &lt;dllresult&gt;&lt;return dt="int"&gt;17&lt;/return&gt;&lt;parameter ct="elements" scope="inout"&gt;...&lt;/parameter&gt;&lt;/dllresult&gt;
+    /// &lt;dllresult&gt;&lt;return dt="int"&gt;17&lt;/return&gt;&lt;parameter ct="elements" scope="inout"&gt;&lt;someResponse&gt;...&lt;/someResponse&gt;&lt;/parameter&gt;&lt;/dllresult&gt;
     /// </code>
     /// A call that fails on the server is answered with &lt;dllresult&gt;&lt;error&gt;text&lt;/error&gt;&lt;/dllresult&gt;.
     /// </remarks>
