@@ -228,12 +228,7 @@ namespace LNServer
                 return token == null ? null : token.User;
             }
             string[] credentials = BasicCredentials(context);
-            string password;
-            if (credentials != null && settings.Accounts.TryGetValue(credentials[0], out password) && password == credentials[1])
-            {
-                return credentials[0];
-            }
-            return null;
+            return credentials != null && Known(settings.Accounts, credentials[0], credentials[1]) ? credentials[0] : null;
         }
 
         private static string[] BasicCredentials(HttpListenerContext context)
@@ -271,8 +266,7 @@ namespace LNServer
                 switch (form["grant_type"])
                 {
                     case "password":
-                        string password;
-                        if (form["username"] != null && settings.Accounts.TryGetValue(form["username"], out password) && password == form["password"])
+                        if (Known(settings.Accounts, form["username"], form["password"]))
                         {
                             user = form["username"];
                         }
@@ -317,8 +311,7 @@ namespace LNServer
         {
             NameValueCollection query = context.Request.QueryString;
             string[] credentials = BasicCredentials(context);
-            string password;
-            if (credentials == null || !settings.Accounts.TryGetValue(credentials[0], out password) || password != credentials[1])
+            if (credentials == null || !Known(settings.Accounts, credentials[0], credentials[1]))
             {
                 Challenge(context, "Login required");
                 return;
@@ -360,12 +353,16 @@ namespace LNServer
         private string Client(HttpListenerContext context, NameValueCollection form)
         {
             string[] credentials = BasicCredentials(context) ?? new[] { form["client_id"], form["client_secret"] };
-            string secret;
-            if (credentials[0] != null && settings.Clients.TryGetValue(credentials[0], out secret) && secret == credentials[1])
-            {
-                return credentials[0];
-            }
-            return null;
+            return Known(settings.Clients, credentials[0], credentials[1]) ? credentials[0] : null;
+        }
+
+        /// <summary>
+        /// Whether the name is one of the accounts or clients and the secret is its own.
+        /// </summary>
+        private static bool Known(Dictionary<string, string> secrets, string name, string secret)
+        {
+            string expected;
+            return name != null && secrets.TryGetValue(name, out expected) && expected == secret;
         }
 
         private string NewToken(string user, string clientId, bool isRefresh)
