@@ -87,9 +87,8 @@ namespace Dorveren.Cloud.Printing
 
         private ConnectionAgent CreateConnectionAgent(string connectionID, Configuration config)
         {
-            // The name goes straight into the XPath, so a name containing an apostrophe breaks the
-            // query.
-            XmlNode connectionConfig = config.GetXmlNode(String.Format("./connection[@name='{0}']", connectionID));
+            // The name is quoted as an XPath literal, so it may contain an apostrophe.
+            XmlNode connectionConfig = config.GetXmlNode(String.Format("./connection[@name={0}]", FileShareItemPrinter.ToXPathLiteral(connectionID)));
             return new ConnectionAgent(connectionID, connectionConfig);
         }
     }

@@ -43,9 +43,10 @@ namespace Dorveren.Cloud.Printing
 
 
         /// <summary>
-        /// This is async void, so exceptions escape to the synchronization context instead of to
-        /// the caller. The loop only runs when the connection is enabled, meaning itemRetriever was
-        /// created. Stop takes effect after the current round and its sleep.
+        /// This is async void, so nothing may escape the loop: a round that fails is logged and
+        /// the next round follows after the sleep. The loop only runs when the connection is
+        /// enabled, meaning itemRetriever was created. Stop takes effect after the current round
+        /// and its sleep.
         /// </summary>
         public async void Start()
         {
@@ -67,27 +68,34 @@ namespace Dorveren.Cloud.Printing
 
                 do
                 {
-                    var processTask = ProcessItemsAsync();
-                    var transferTask = ProcessTransferFoldersAsync();
-
-                    var taskList = new List<Task>();
-                    // UpdateAvailabilitiesAsync and ProcessTransferFoldersAsync can return null.
-                    // Passing null to Task.WhenAll would throw, so only non-null tasks are
-                    // collected.
-                    if (processTask != null)
+                    try
                     {
-                        taskList.Add(processTask);
+                        var processTask = ProcessItemsAsync();
+                        var transferTask = ProcessTransferFoldersAsync();
+
+                        var taskList = new List<Task>();
+                        // UpdateAvailabilitiesAsync and ProcessTransferFoldersAsync can return null.
+                        // Passing null to Task.WhenAll would throw, so only non-null tasks are
+                        // collected.
+                        if (processTask != null)
+                        {
+                            taskList.Add(processTask);
+                        }
+                        if (transferTask != null)
+                        {
+                            taskList.Add(transferTask);
+                        }
+
+                        UpdateAvailabilitiesAsync();
+
+                        // Every print task and transfer task of this round must finish before
+                        // sleeping. A slow job therefore lengthens the effective poll period.
+                        await Task.WhenAll(taskList);
                     }
-                    if (transferTask != null)
+                    catch (Exception ex)
                     {
-                        taskList.Add(transferTask);
+                        log.Error(string.Format("Processing items for connection ID '{0}' failed", connectionID), ex);
                     }
-
-                    UpdateAvailabilitiesAsync();
-
-                    // Every print task and transfer task of this round must finish before
-                    // sleeping. A slow job therefore lengthens the effective poll period.
-                    await Task.WhenAll(taskList);
                     await SleepAsync();
                 } while (!stopRequested);
             }
@@ -427,14 +435,16 @@ namespace Dorveren.Cloud.Printing
             if (!updateAvailabilityTaskRunning)
             {
                 updateAvailabilityTaskRunning = true;
+                // The destinations are copied here, on the loop's side, because the loop may
+                // refresh the dictionary while the check below still runs.
+                var infos = printDestinationInfos.Values.ToList();
                 return Task.Run(() =>
                 {
                     try
                     {
-                        // Any exception, including one from the dictionary changing during
-                        // enumeration, ends this pass silently. The flag is still reset, so the
+                        // Any exception ends this pass silently. The flag is still reset, so the
                         // next iteration tries again.
-                        foreach (var pd in printDestinationInfos.Values)
+                        foreach (var pd in infos)
                         {
                             if (pd.IsEnabled)
                             {
@@ -631,15 +641,17 @@ namespace Dorveren.Cloud.Printing
 
         private string MakePathRelative(string fullFilePath, string parentFolder)
         {
-            var folder = Path.GetFullPath(parentFolder);
+            // A trailing separator of the configured folder is dropped, so the one skipped below
+            // is always the separator after the folder.
+            var folder = Path.GetFullPath(parentFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             var path = Path.GetFullPath(fullFilePath);
 
             if (path.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
             {
                 // Skips the parent folder and the separator that follows it, so "C:\Up\a\b.txt"
-                // under "C:\Up" becomes "a\b.txt". If the file path only matches the parent as a
-                // prefix with no separator after it, the first character of the remainder is
-                // dropped.
+                // under "C:\Up" or "C:\Up\" becomes "a\b.txt". If the file path only matches the
+                // parent as a prefix with no separator after it, the first character of the
+                // remainder is dropped.
                 path = path.Substring(folder.Length + 1);
             }
 

@@ -78,6 +78,7 @@ namespace Dorveren.Cloud.Printing
                }
                commandStatus.ExitCode = process.ExitCode;
             }
+            process.Dispose();
          }
          catch (Exception ex)
          {
@@ -203,7 +204,7 @@ namespace Dorveren.Cloud.Printing
 
       }
 
-      private static string ToXPathLiteral(string value)
+      internal static string ToXPathLiteral(string value)
       {
          value = value ?? string.Empty;
          if (!value.Contains("'"))

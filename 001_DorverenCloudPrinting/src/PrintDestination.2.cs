@@ -51,18 +51,10 @@ namespace Dorveren.Cloud.Printing
 				return false;
 
 			PrintQueueStatus status = this.PrintDestination.Status;
-			// The switch compares the whole status value, so a status that combines one of these
-			// flags with another flag falls to default and reads as online.
-			switch (status)
-			{
-				case PrintQueueStatus.Error:
-				case PrintQueueStatus.NotAvailable:
-				case PrintQueueStatus.Offline:
-				case PrintQueueStatus.ServerUnknown:
-					return false;
-				default:
-					return true;
-			}
+			// The status is a set of flags, so any of these reads as offline, also when combined
+			// with another flag such as PaperOut.
+			return (status & (PrintQueueStatus.Error | PrintQueueStatus.NotAvailable |
+							  PrintQueueStatus.Offline | PrintQueueStatus.ServerUnknown)) == PrintQueueStatus.None;
 		}
 	}
 

@@ -101,9 +101,8 @@ namespace Dorveren.Cloud.Printing
         {
             if (this.ID != null)
             { return this.ID.GetHashCode(); }
-            // A null id falls back to the object hash, so two equal null-id objects can still land
-            // in different hash buckets.
-            return base.GetHashCode();
+            // All null ids are equal, so they share one hash code.
+            return 0;
         }
 
         public override string ToString()

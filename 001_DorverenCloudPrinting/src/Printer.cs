@@ -72,11 +72,13 @@ namespace Dorveren.Cloud.Printing
         public override bool IsAvailable()
         {
             PrintQueueStatus status = this.Status;
-            // Every other status, such as paper jam or paused, still counts as available.
-            cachedAvailability = !(status == PrintQueueStatus.Error ||
-                                   status == PrintQueueStatus.NotAvailable ||
-                                   status == PrintQueueStatus.Offline ||
-                                   status == PrintQueueStatus.ServerUnknown);
+            // The status is a set of flags: any of these four makes the printer unavailable, also
+            // when combined with another flag; every other status, such as paper jam or paused,
+            // still counts as available.
+            cachedAvailability = (status & (PrintQueueStatus.Error |
+                                            PrintQueueStatus.NotAvailable |
+                                            PrintQueueStatus.Offline |
+                                            PrintQueueStatus.ServerUnknown)) == PrintQueueStatus.None;
 
             return cachedAvailability;
         }

@@ -29,8 +29,9 @@ namespace Dorveren.Cloud.Printing
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                log.ErrorFormat("GetAvailablePrinters failed: {0}", ex.Message);
             }
             finally
             {
@@ -75,8 +76,11 @@ namespace Dorveren.Cloud.Printing
             {
                 new LNPrintItemRetriever() { MessageHandler = new LNMessageHandler(connection) }.UploadPrinters(ref message);
             }
-            catch
+            catch (Exception ex)
             {
+                // The caller learns of the failure through the message.
+                message = GetExceptionMessage(ex);
+                log.ErrorFormat("UploadPrinters failed: {0}", message);
             }
             finally
             {
@@ -185,8 +189,9 @@ namespace Dorveren.Cloud.Printing
                     folders.Add(folder.Name);
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                log.ErrorFormat("ListFolders failed: {0}", ex.Message);
             }
             return folders;
         }

@@ -42,7 +42,11 @@ namespace Dorveren.LN.WebClient
                         break;
                 }
 
-                // instantiate 
+                // instantiate; a client left by a failed connect is disposed first
+                if (m_httpClient != null)
+                {
+                    m_httpClient.Dispose();
+                }
                 m_httpClient = new HttpClient(handler);
                 // set the User-Agent
                 m_httpClient.DefaultRequestHeaders.Add("User-Agent", "LNWebClient (" + m_applicationName + ")");
@@ -98,10 +102,16 @@ namespace Dorveren.LN.WebClient
                             {
                                 // authentication failed, parse error text
                                 string errMsg = "Authentication failed";
-                                ErrorResponse err = await getErrorResponseAsync(content);
-                                // Message is read without a null check, so an ErrorResponse with a
-                                // null Message would throw here instead of the SecurityException.
-                                if (err != null && err.Message.Length > 0)
+                                ErrorResponse err = null;
+                                try
+                                {
+                                    err = await getErrorResponseAsync(content);
+                                }
+                                catch (InvalidOperationException)
+                                {
+                                    // a body that is not the expected XML leaves the message without details
+                                }
+                                if (err != null && !string.IsNullOrEmpty(err.Message))
                                 {
                                     errMsg += " (" + err.Message + ")";
                                 }
@@ -325,14 +335,16 @@ namespace Dorveren.LN.WebClient
         }
 
         /// <summary>
-        /// Disposes the client
+        /// Disposes the client; a connected client is disconnected before this returns
         /// </summary>
-        public async void Dispose()
+        public void Dispose()
         {
             Logger.Info("Dispose - Enter");
             if (this.Connected)
             {
-                await DisconnectAsync();
+                // Run on the thread pool, so waiting here cannot block the disconnect's own
+                // continuation on the caller's synchronization context.
+                Task.Run(() => DisconnectAsync()).Wait();
             }
             Logger.Info("Dispose - Leave");
         }
@@ -568,7 +580,12 @@ namespace Dorveren.LN.WebClient
                         throw ex;
                     }
                 default: // secure
-                    response.EnsureSuccessStatusCode();
+                    // The response was read headers only, so it is disposed to release its
+                    // connection.
+                    using (response)
+                    {
+                        response.EnsureSuccessStatusCode();
+                    }
                     break;
             }
             return null;
@@ -643,9 +660,12 @@ namespace Dorveren.LN.WebClient
             Logger.Debug("StartIdleTask, delay:" + delay);
             // Each ping schedules the next one only after it finishes, so pings never overlap; the
             // chain stops once Connected is false or a disconnect is pending.
+            // The chain belongs to this connection's HttpClient, so it also stops once a
+            // reconnect has made a new one.
+            HttpClient client = m_httpClient;
             Task.Delay(delay).GetAwaiter().OnCompleted(async () =>
             {
-                if (Connected && !m_disconnectPending)
+                if (Connected && !m_disconnectPending && m_httpClient == client)
                 {
                     try
                     {

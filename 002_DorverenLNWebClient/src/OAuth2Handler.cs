@@ -290,12 +290,21 @@ namespace Dorveren.LN.WebClient
             // Does nothing when no tokens were ever obtained or no refresh token was issued.
             if ((m_tokenResponse != null) && (m_tokenResponse.RefreshToken != null))
             {
-                var oauth2Client = new OAuth2Client(TokenEndpoint, ClientId, ClientSecret);
-                // The reply replaces m_tokenResponse even when it is an error, so RevokeTokens
-                // later skips revocation for an errored response.
-                m_tokenResponse = oauth2Client.RequestRefreshTokenAsync(m_tokenResponse.RefreshToken).Result;
-                Logger.Info("RefreshToken - Response received");
-                HandleTokenResponse();
+                // This runs on the timer's thread, where no caller could handle a failure, so it
+                // is logged here.
+                try
+                {
+                    var oauth2Client = new OAuth2Client(TokenEndpoint, ClientId, ClientSecret);
+                    // The reply replaces m_tokenResponse even when it is an error, so RevokeTokens
+                    // later skips revocation for an errored response.
+                    m_tokenResponse = oauth2Client.RequestRefreshTokenAsync(m_tokenResponse.RefreshToken).Result;
+                    Logger.Info("RefreshToken - Response received");
+                    HandleTokenResponse();
+                }
+                catch (Exception ex)
+                {
+                    Logger.Error("RefreshToken Exception", ex);
+                }
             }
         }
 
@@ -344,8 +353,8 @@ namespace Dorveren.LN.WebClient
                     msg += m_tokenResponse.Raw;
                 }
                 Logger.Error(msg);
-                // Every failed grant or refresh ends here; on the timer thread this exception is
-                // raised inside the timer callback, not to the caller of a login method.
+                // Every failed grant or refresh ends here; on the timer thread RefreshToken catches
+                // this exception, as there is no caller of a login method to raise it to.
                 throw new SecurityException(msg);
             }
         }
@@ -388,16 +397,18 @@ namespace Dorveren.LN.WebClient
         private bool RevokeToken(string token, string tokenType)
         {
             Logger.Info("RevokeToken, type: '" + tokenType + "'");
-#pragma warning disable RECS0022 // Return type of 'HttpClient' is an IDisposable that is never disposed
-            var httpClient = new HttpClient();
-#pragma warning restore RECS0022 // Return type of 'HttpClient' is an IDisposable that is never disposed
-            // Client credentials are sent as HTTP Basic authentication on the revocation request.
-            httpClient.SetBasicAuthentication(ClientId, ClientSecret);
-            var body = new System.Collections.Generic.Dictionary<string, string> { { "token", token }, { "token_type_hint", tokenType } };
-            // The success flag is returned but a failed status does not throw, so RevokeTokens
-            // still signals null afterwards.
-            var res = httpClient.PostAsync(RevocationEndpoint, new FormUrlEncodedContent(body)).Result;
-            return res.IsSuccessStatusCode;
+            using (var httpClient = new HttpClient())
+            {
+                // Client credentials are sent as HTTP Basic authentication on the revocation request.
+                httpClient.SetBasicAuthentication(ClientId, ClientSecret);
+                var body = new System.Collections.Generic.Dictionary<string, string> { { "token", token }, { "token_type_hint", tokenType } };
+                // The success flag is returned but a failed status does not throw, so RevokeTokens
+                // still signals null afterwards.
+                using (var res = httpClient.PostAsync(RevocationEndpoint, new FormUrlEncodedContent(body)).Result)
+                {
+                    return res.IsSuccessStatusCode;
+                }
+            }
         }
 
         Uri TokenEndpoint

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Security;
 using System.Text;
 using System.Threading.Tasks;
+using System.Xml;
 using System.Xml.Serialization;
 using Dorveren.LN.WebClient;
 using Dorveren.LN.WebClient.Bde;
@@ -50,6 +51,11 @@ namespace DorverenCloudPrinting.Tests
                 await client.DisconnectAsync();
                 Assert.False(client.Connected);
                 await Assert.ThrowsAsync<InvalidOperationException>(() => client.UploadToServerAsync(new MemoryStream()));
+
+                // disposing a connected client disconnects it before it returns
+                LNWebClient disposed = await Connect(server);
+                disposed.Dispose();
+                Assert.False(disposed.Connected);
             }
         }
 
@@ -102,6 +108,14 @@ namespace DorverenCloudPrinting.Tests
                 var call = new DLLCall { DllName = "ottmissing", Function = "any", Parameters = new DLLType[0] };
                 var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => new DLLWebClient(client).ExecuteDLLAsync(call));
                 Assert.StartsWith("can't load dll", failure.Message);
+
+                // an empty parameter element is stepped over like a full one
+                var reader = XmlReader.Create(new StringReader("<dllresult><parameter dt='string' scope='out'/><parameter dt='int' scope='out'>5</parameter></dllresult>"));
+                reader.ReadStartElement("dllresult");
+                new StringParameter().ReadXml(reader);
+                var five = new IntParameter();
+                five.ReadXml(reader);
+                Assert.Equal(5, five.Value);
             }
         }
 

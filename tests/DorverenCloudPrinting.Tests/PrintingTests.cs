@@ -3,8 +3,11 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml;
+using Adapter4Erp.impl.util.encryption;
 using Dorveren.Cloud.Printing;
 using Dorveren.Cloud.Printing.LN;
 using Dorveren.Cloud.Printing.Utils;
@@ -68,12 +71,17 @@ namespace DorverenCloudPrinting.Tests
                 List<PrintItem> items = retriever.GetAvailablePrintItems(printers);
                 Assert.Equal(2, items.Count);
                 File.SetLastWriteTimeUtc(first, DateTime.UtcNow.AddMinutes(10));
+                // the agent's retriever shares the connection's handler, which stays open
+                retriever.Dispose();
 
                 Run(connection, () => server.Status(second).Contains("status=done"));
                 Assert.Contains("status=done", server.Status(first));
                 Assert.Equal(new[] { "first", "second" }, Jobs(spool));
                 // an item runs once: LN refuses in.progress for an item that is no longer new
-                Assert.False(retriever.ChangeItemStatus(items[0].ID, ItemStatus.InProgress));
+                Assert.False(new LNPrintItemRetriever { Configuration = connection }.ChangeItemStatus(items[0].ID, ItemStatus.InProgress));
+                // an offline printer is unavailable also when another status flag is set
+                File.WriteAllText(Path.Combine(spool, "status"), "Offline, PaperOut");
+                Assert.False(printers[0].IsAvailable());
             }
         }
 
@@ -90,6 +98,50 @@ namespace DorverenCloudPrinting.Tests
 
                 Run(server.Connection("<printer path='" + printer + "'/>"), () => Jobs(spool).Length == 1);
                 Assert.Equal(new[] { "as content" }, Jobs(spool));
+            }
+        }
+
+        [Fact]
+        public void ADownloadCutOffMidwayIsFetchedAgainFromTheStart()
+        {
+            // an LN web service whose first download breaks off after a few bytes
+            var listener = new HttpListener();
+            string url = "http://127.0.0.1:" + TestServer.FreePort() + "/";
+            listener.Prefixes.Add(url);
+            listener.Start();
+            int downloads = 0;
+            Task.Run(() =>
+            {
+                while (listener.IsListening)
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    string method = context.Request.QueryString["method"];
+                    bool cut = method == "file_download" && downloads++ == 0;
+                    byte[] body = Encoding.UTF8.GetBytes(method == "connect" ? "<ConnectResponse><lnuser>lnuser</lnuser></ConnectResponse>" : cut ? "stale" : "fresh");
+                    context.Response.ContentLength64 = cut ? 100 : body.Length;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.OutputStream.Flush();
+                    if (cut)
+                    {
+                        context.Response.Abort();
+                    }
+                    else
+                    {
+                        context.Response.Close();
+                    }
+                }
+            });
+            try
+            {
+                var connection = new LNConnection(new LNConnectionParameters("Basic", url, "LN", TestServer.User,
+                    PasswordEncryption.getEncryptionPassword(TestServer.Password), null, null, "cut"));
+                connection.OpenConnectionAsync().Wait();
+                Assert.Equal("fresh", new StreamReader(connection.DownloadFromServerAsync("item.txt").Result).ReadToEnd());
+                Assert.Equal(2, downloads);
+            }
+            finally
+            {
+                listener.Close();
             }
         }
 
@@ -231,17 +283,23 @@ namespace DorverenCloudPrinting.Tests
         }
 
         /// <summary>
-        /// Offers one item whose download fails, and records the status changes.
+        /// Fails once, then offers one item whose download fails, and records the status changes.
         /// </summary>
         public class RecordingRetriever : IPrintItemRetriever
         {
             public static readonly ConcurrentQueue<string> Changes = new ConcurrentQueue<string>();
-            private bool offered;
+            private bool offered, failed;
 
             public XmlNode Configuration { get; set; }
 
             public List<PrintItem> GetAvailablePrintItems<T>(List<T> printDestinations) where T : PrintDestination
             {
+                // the first round fails, as with a server that can't be reached; polling goes on
+                if (!failed)
+                {
+                    failed = true;
+                    throw new InvalidOperationException("LN can't be reached");
+                }
                 var items = new List<PrintItem>();
                 if (!offered && printDestinations.Count > 0)
                 {

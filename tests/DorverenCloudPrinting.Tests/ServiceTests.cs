@@ -147,6 +147,9 @@ namespace DorverenCloudPrinting.Tests
                 string message = "unchanged";
                 service.UploadPrinters(Basic(server), ref message);
                 Assert.Null(message);
+                string failed = "unchanged";
+                service.UploadPrinters(Basic(server, "wrong"), ref failed);
+                Assert.Equal("Authentication failed (Invalid user name or password)", failed);
                 Assert.Equal(new[] { "\\\\printserver\\office\tOffice printer", "\\\\labserver\\lab\t" },
                     File.ReadAllLines(Path.Combine(server.Data, "uploaded-printers.txt")));
 

@@ -26,14 +26,19 @@ namespace DorverenCloudPrinting.Tests
                 Write(appData, "out/sub/nested.txt", "nested");
                 Write(appData, "out/archive/old.txt", "archived before");
                 Write(appData, "once/gone.txt", "once");
+                Write(appData, "deep/in/new.txt", "new");
+                Write(appData, "deep/in/done/done.txt", "archived before");
                 string target = TestServer.NewFolder("downloads"), other = Path.Combine(TestServer.NewFolder("downloads"), "missing");
+                string third = TestServer.NewFolder("downloads");
                 Write(target, "report.txt", "old");
 
-                PrintingTests.Run(server.Connection(
+                XmlElement connection = server.Connection(
                     "<downloadFolder name='d1' overwrite='false'><source>out</source><target>" + target + "</target><archive>out/archive</archive></downloadFolder>" +
-                    "<downloadFolder name='d2' archive='false'><source>once</source><target>" + other + "</target></downloadFolder>"),
+                    "<downloadFolder name='d2' archive='false'><source>once</source><target>" + other + "</target></downloadFolder>" +
+                    "<downloadFolder name='d3'><source>deep\\in</source><target>" + third + "</target><archive>deep\\in\\done</archive></downloadFolder>");
+                PrintingTests.Run(connection,
                     () => File.Exists(Path.Combine(target, "sub", "nested.txt")) && File.Exists(Path.Combine(other, "gone.txt"))
-                          && Directory.GetFiles(Path.Combine(server.Data, "download")).Length == 0);
+                          && File.Exists(Path.Combine(third, "new.txt")) && Directory.GetFiles(Path.Combine(server.Data, "download")).Length == 0);
 
                 Assert.Equal("old", File.ReadAllText(Path.Combine(target, "report.txt")));
                 Assert.Equal("new", File.ReadAllText(Path.Combine(target, "report_1.txt")));
@@ -43,6 +48,10 @@ namespace DorverenCloudPrinting.Tests
                 Assert.True(File.Exists(Path.Combine(appData, "out", "archive", "sub", "nested.txt")));
                 Assert.True(File.Exists(Path.Combine(appData, "out", "archive", "old.txt")));
                 Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(appData, "once")));
+                // an archive inside a source written with backslashes is left out as well
+                Assert.False(Directory.Exists(Path.Combine(third, "done")));
+                // the agent is gone, but the connection's shared handler still serves others
+                Assert.True(new LNFileTransferHandler(connection).CheckFolder(null, "out").Exists);
             }
         }
 
@@ -65,7 +74,7 @@ namespace DorverenCloudPrinting.Tests
                 {
                     PrintingTests.Run(server.Connection(
                         "<uploadFolder name='u1' overwrite='false'><source>" + source + "</source><target>in</target><archive>" + Path.Combine(source, "archive") + "</archive></uploadFolder>" +
-                        "<uploadFolder name='u2' archive='false'><source>" + plain + "</source><target>plain</target></uploadFolder>"),
+                        "<uploadFolder name='u2' archive='false'><source>" + plain + "/</source><target>plain</target></uploadFolder>"),
                         () => File.Exists(Path.Combine(source, "archive", "sub", "c.txt")) && !File.Exists(Path.Combine(plain, "p.txt")));
                 }
 

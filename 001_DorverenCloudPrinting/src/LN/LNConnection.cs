@@ -299,10 +299,11 @@ namespace Dorveren.Cloud.Printing.LN
             }
             if (!success)
             {
-                // The retry writes into the same stream, so bytes from a partly failed first
-                // attempt may stay ahead of the new data.
+                // The retry writes into the same stream, emptied first, so no bytes of a partly
+                // failed first attempt stay ahead of the new data.
                 try
                 {
+                    outStream.SetLength(0);
                     await CloseConnectionAsync();
                     await OpenConnectionAsync();
                     string serverFilename = System.IO.Path.GetFileName(filename);
@@ -364,9 +365,9 @@ namespace Dorveren.Cloud.Printing.LN
                 {
                     if (webClient.Connected)
                     {
-                        // The disconnect is started but not awaited, so the client is disposed
-                        // while it may still be running.
-                        webClient.DisconnectAsync();
+                        // The disconnect is waited for, so the client is disposed only after it
+                        // has finished.
+                        webClient.DisconnectAsync().Wait();
                     }
                     webClient.Dispose();
                     webClient = null;

@@ -54,7 +54,7 @@ namespace Dorveren.Cloud.Printing.LN
             }
 
             // Settings come only from the lnConnection element of the item retriever whose type is
-            // LNPrintItemRetriever; if that element is missing, the reads below get a null parent.
+            // LNPrintItemRetriever; if that element is missing, every setting stays null.
             System.Xml.XmlNode connSection = connectionConfig.SelectSingleNode("./itemRetriever[@type='Dorveren.Cloud.Printing.LN.LNPrintItemRetriever']/lnConnection");
 
             AuthenticationType = ReadNodeValue(connSection, "./authenticationType");
@@ -84,12 +84,12 @@ namespace Dorveren.Cloud.Printing.LN
         }
 
         /// <summary>
-        /// Returns null for an absent element, so callers can tell a missing setting from an empty
-        /// one.
+        /// Returns null for an absent element or parent, so callers can tell a missing setting from
+        /// an empty one.
         /// </summary>
         private String ReadNodeValue(XmlNode parentNode, String xpath)
         {
-            XmlNode node = parentNode.SelectSingleNode(xpath);
+            XmlNode node = parentNode == null ? null : parentNode.SelectSingleNode(xpath);
             if (node != null)
             {
                 return node.InnerText;

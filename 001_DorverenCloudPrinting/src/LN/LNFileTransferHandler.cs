@@ -19,6 +19,7 @@ namespace Dorveren.Cloud.Printing.LN
   {
     private static readonly ILog log = LogManager.GetLogger(typeof(LNFileTransferHandler));
     private LNMessageHandler messageHandler;
+    private bool messageHandlerFromCache;
     private FailedDownloads failures = new FailedDownloads();
     private Task retryTask;
     private bool retryTaskRunning;
@@ -41,7 +42,7 @@ namespace Dorveren.Cloud.Printing.LN
 
     /// <summary>
     /// Lazily taken from the cache. Setting it replaces the instance, and Dispose then disposes
-    /// whatever is held, including a cached handler.
+    /// whatever is held, except a cached handler.
     /// </summary>
     public LNMessageHandler MessageHandler
     {
@@ -50,10 +51,11 @@ namespace Dorveren.Cloud.Printing.LN
         if (messageHandler == null)
         {
           messageHandler = LNMessageHandlerCache.Get(Configuration);
+          messageHandlerFromCache = true;
         }
         return messageHandler;
       }
-      set { messageHandler = value; }
+      set { messageHandler = value; messageHandlerFromCache = false; }
     }
 
     public XmlNode Configuration { get; set; }
@@ -69,8 +71,8 @@ namespace Dorveren.Cloud.Printing.LN
       request.parent = folder.SourceFolder.Replace('\\', '/');
       // An archive folder inside the source folder is excluded from the listing; otherwise
       // archived files would be downloaded again. For example, source "in" with archive "in/done"
-      // sends the exclude "done".
-      if (folder.DoArchive && folder.ArchiveFolder.Replace('\\', '/').StartsWith(folder.SourceFolder + "/"))
+      // sends the exclude "done". Both paths are compared with forward slashes.
+      if (folder.DoArchive && folder.ArchiveFolder.Replace('\\', '/').StartsWith(request.parent + "/"))
       {
         string excludedFolder = folder.ArchiveFolder.Substring(folder.SourceFolder.Length + 1).Replace('\\', '/');
         request.excludes = new string[1]{ excludedFolder};
@@ -596,8 +598,8 @@ namespace Dorveren.Cloud.Printing.LN
     }
 
     /// <summary>
-    /// Disposes only a handler this instance holds. A cached handler handed out to others is
-    /// disposed too.
+    /// Disposes only a handler this instance holds. A cached handler handed out to others stays
+    /// open for them.
     /// </summary>
     protected virtual void Dispose(bool disposing)
     {
@@ -608,7 +610,7 @@ namespace Dorveren.Cloud.Printing.LN
 
       if (disposing)
       {
-        if (messageHandler != null)
+        if (messageHandler != null && !messageHandlerFromCache)
         {
           messageHandler.Dispose();
           messageHandler = null;

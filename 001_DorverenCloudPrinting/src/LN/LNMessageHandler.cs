@@ -137,13 +137,19 @@ namespace Dorveren.Cloud.Printing.LN
             if (closing) return;
             closing = true;
 
-            // wait until busy status is gone
-            while (IsBusy)
-            { await Task.Delay(100); }
+            try
+            {
+                // wait until busy status is gone
+                while (IsBusy)
+                { await Task.Delay(100); }
 
-            await connection.CloseConnectionAsync();
-            // Reset so that a later close can run again.
-            closing = false;
+                await connection.CloseConnectionAsync();
+            }
+            finally
+            {
+                // Reset, also after a failed close, so that a later close can run again.
+                closing = false;
+            }
         }
 
         #region IDisposable

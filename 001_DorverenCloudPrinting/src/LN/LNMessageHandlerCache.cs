@@ -13,7 +13,7 @@ namespace Dorveren.Cloud.Printing.LN
   {
     private static readonly ILog log = LogManager.GetLogger(typeof(LNMessageHandlerCache));
     /// <summary>
-    /// Plain Dictionary without locking; calls from several threads at once can corrupt it.
+    /// Plain Dictionary, so every access locks it; threads may call at the same time.
     /// </summary>
     private static Dictionary<string, LNMessageHandler> handlers = new Dictionary<string, LNMessageHandler>();
 
@@ -31,25 +31,31 @@ namespace Dorveren.Cloud.Printing.LN
       {
       }
 
-      if (!handlers.ContainsKey(connectionName))
+      lock (handlers)
       {
-        log.DebugFormat("Adding new message handler for connection '{0}'", connectionName);
-        handlers[connectionName] = new LNMessageHandler(connectionConfig);
-      }
+        if (!handlers.ContainsKey(connectionName))
+        {
+          log.DebugFormat("Adding new message handler for connection '{0}'", connectionName);
+          handlers[connectionName] = new LNMessageHandler(connectionConfig);
+        }
 
-      log.DebugFormat("Retrieved message handler for connection '{0}'", connectionName);
-      return handlers[connectionName];
+        log.DebugFormat("Retrieved message handler for connection '{0}'", connectionName);
+        return handlers[connectionName];
+      }
     }
 
     public static void Clear()
     {
       log.Debug("Removing all message handlers from cache");
       // Closing is started but not awaited before the cache is emptied.
-      foreach (LNMessageHandler handler in handlers.Values)
+      lock (handlers)
       {
-        handler.CloseConnectionAsync();
+        foreach (LNMessageHandler handler in handlers.Values)
+        {
+          handler.CloseConnectionAsync();
+        }
+        handlers.Clear();
       }
-      handlers.Clear();
     }
   }
 }

@@ -16,6 +16,7 @@ namespace Dorveren.Cloud.Printing.LN
         private static readonly ILog log = LogManager.GetLogger(typeof(LNPrintItemRetriever));
 
         private LNMessageHandler handler = null;
+        private bool handlerFromCache = false;
 
         /// <summary>
         /// Publicly accessible property that allows you to set or get the configured LNMessageHandler instance.
@@ -28,6 +29,7 @@ namespace Dorveren.Cloud.Printing.LN
                 if (handler == null)
                 {
                     handler = LNMessageHandlerCache.Get(Configuration);
+                    handlerFromCache = true;
                 }
 
                 return handler;
@@ -36,6 +38,7 @@ namespace Dorveren.Cloud.Printing.LN
             set
             {
                 handler = value;
+                handlerFromCache = false;
             }
         }
 
@@ -346,7 +349,9 @@ namespace Dorveren.Cloud.Printing.LN
 
             if (disposing)
             {
-                if (handler != null)
+                // A handler from the cache is shared by every user of the connection name and
+                // stays open for them.
+                if (handler != null && !handlerFromCache)
                 {
                     handler.Dispose();
                     handler = null;

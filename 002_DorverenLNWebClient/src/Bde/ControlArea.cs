@@ -42,11 +42,12 @@ namespace Dorveren.LN.WebClient.Bde {
         public string MobileId { get; set; }
 
         /// <summary>
-        /// Left out of the XML only when -1, so a location of 0 is still sent.
+        /// Left out of the XML only when -1, so a location of 0 is still sent. Starts at -1, so a
+        /// control area that never sets it sends no location.
         /// </summary>
         [XmlElement("mobileLocn")]
         [DefaultValue(-1)]
-        public int Locn { get; set; }
+        public int Locn { get; set; } = -1;
 
         [XmlElement("paging")]
         public string Paging { get; set; }

@@ -142,9 +142,12 @@ namespace Dorveren.LN.WebClient.Dll {
         public override void ReadXml(XmlReader reader) {
             if (reader.IsStartElement())
                 base.ReadXml(reader);
-            // An empty element keeps the current Value, such as "" for a StringParameter.
+            // An empty element keeps the current Value, such as "" for a StringParameter, and is
+            // stepped over, as reading the content steps over a full one.
             if (!reader.IsEmptyElement)
                 Value = ReadValue(reader);
+            else
+                reader.Read();
         }
 
         protected abstract T ReadValue(XmlReader reader);

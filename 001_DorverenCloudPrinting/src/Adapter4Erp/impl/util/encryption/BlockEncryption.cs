@@ -204,7 +204,7 @@ namespace Adapter4Erp.impl.util.encryption
 
             for (int i = 0; i < length; i++)
             {
-                if (a[i] != b[i])
+                if (a[i] != (byte)b[i])
                 {
                     return false;
                 }
