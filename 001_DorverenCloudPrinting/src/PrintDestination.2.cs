@@ -53,8 +53,7 @@ namespace Dorveren.Cloud.Printing
 			PrintQueueStatus status = this.PrintDestination.Status;
 			// The status is a set of flags, so any of these reads as offline, also when combined
 			// with another flag such as PaperOut.
-			return (status & (PrintQueueStatus.Error | PrintQueueStatus.NotAvailable |
-							  PrintQueueStatus.Offline | PrintQueueStatus.ServerUnknown)) == PrintQueueStatus.None;
+			return (status & Printer.UNAVAILABLE_STATUS_FLAGS) == PrintQueueStatus.None;
 		}
 	}
 

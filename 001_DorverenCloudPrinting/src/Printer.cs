@@ -14,6 +14,14 @@ namespace Dorveren.Cloud.Printing
             PrintQueueIndexedProperty.QueueStatus
             };
 
+        /// <summary>
+        /// Any of these status flags makes a printer unavailable, also when combined with another.
+        /// </summary>
+        internal const PrintQueueStatus UNAVAILABLE_STATUS_FLAGS = PrintQueueStatus.Error |
+                                                                  PrintQueueStatus.NotAvailable |
+                                                                  PrintQueueStatus.Offline |
+                                                                  PrintQueueStatus.ServerUnknown;
+
         private string serverName;
         private string queueName;
 
@@ -72,13 +80,8 @@ namespace Dorveren.Cloud.Printing
         public override bool IsAvailable()
         {
             PrintQueueStatus status = this.Status;
-            // The status is a set of flags: any of these four makes the printer unavailable, also
-            // when combined with another flag; every other status, such as paper jam or paused,
-            // still counts as available.
-            cachedAvailability = (status & (PrintQueueStatus.Error |
-                                            PrintQueueStatus.NotAvailable |
-                                            PrintQueueStatus.Offline |
-                                            PrintQueueStatus.ServerUnknown)) == PrintQueueStatus.None;
+            // Every other status, such as paper jam or paused, still counts as available.
+            cachedAvailability = (status & UNAVAILABLE_STATUS_FLAGS) == PrintQueueStatus.None;
 
             return cachedAvailability;
         }
