@@ -17,15 +17,15 @@ namespace Dorveren.Cloud.Printing
             LNConnection connection = CreateConnection(connData);
             try
             {
-                var h = new LNPrintItemRetriever();
-                var mh = new LNMessageHandler(connection);
-                h.MessageHandler = mh;
-                var p = h.GetAvailablePrintDestinations();
-                foreach (var x in p)
+                var retriever = new LNPrintItemRetriever();
+                var messageHandler = new LNMessageHandler(connection);
+                retriever.MessageHandler = messageHandler;
+                var destinations = retriever.GetAvailablePrintDestinations();
+                foreach (var destination in destinations)
                 {
-                    if (x is Printer)
+                    if (destination is Printer)
                     {
-                        printers.Add(x.UNCPath);
+                        printers.Add(destination.UNCPath);
                     }
                 }
             }
@@ -283,9 +283,9 @@ namespace Dorveren.Cloud.Printing
 
                 return status;
             }
-            catch (Exception ex1)
+            catch (Exception ex)
             {
-                log.ErrorFormat("CheckRemoteFolder failed: {0}", ex1.Message);
+                log.ErrorFormat("CheckRemoteFolder failed: {0}", ex.Message);
                 return new FolderStatus().AsUnknown();
             }
             finally

@@ -136,35 +136,35 @@ namespace Dorveren.Cloud.Printing.LN
             {
                 return;
             }
-            List<string> m = new System.Collections.Generic.List<string>();
+            List<string> missing = new System.Collections.Generic.List<string>();
             if (oAuth2Handler.ServiceUser == null)
             {
-                m.Add("ServiceUser");
+                missing.Add("ServiceUser");
             }
             if (oAuth2Handler.ServiceKey == null)
             {
-                m.Add("ServiceKey");
+                missing.Add("ServiceKey");
             }
             if (oAuth2Handler.ClientId == null)
             {
-                m.Add("ClientId");
+                missing.Add("ClientId");
             }
             if (oAuth2Handler.ClientSecret == null)
             {
-                m.Add("ClientSecret");
+                missing.Add("ClientSecret");
             }
             if (oAuth2Handler.Tenant == null)
             {
-                m.Add("Tenant");
+                missing.Add("Tenant");
             }
             if (oAuth2Handler.OAuthServer == null)
             {
-                m.Add("OAuthServer");
+                missing.Add("OAuthServer");
             }
-            if (m.Count > 0)
+            if (missing.Count > 0)
             {
                 System.Text.StringBuilder message = new System.Text.StringBuilder("Missing OAuth2 properties: ");
-                foreach (string s in m)
+                foreach (string s in missing)
                 {
                     message.Append(s).Append(", ");
                 }
@@ -240,19 +240,19 @@ namespace Dorveren.Cloud.Printing.LN
                     log.DebugFormat("Executing function '{0}' in DLL '{1}' with parameters '{2}'", functionName, dllName, parametersString);
                 }
             }
-            DLLCall dllToXML = new DLLCall();
-            dllToXML.DllName = dllName;
-            dllToXML.Function = functionName;
+            DLLCall dllCall = new DLLCall();
+            dllCall.DllName = dllName;
+            dllCall.Function = functionName;
             // A null return type leaves the call's own default return value in place.
             if (returnType != null)
             {
-                dllToXML.ReturnValue = returnType;
+                dllCall.ReturnValue = returnType;
             }
-            dllToXML.Parameters = parameters;
+            dllCall.Parameters = parameters;
             bool success = false;
             try
             {
-                await dllClient.ExecuteDLLAsync(dllToXML);
+                await dllClient.ExecuteDLLAsync(dllCall);
                 success = true;
             }
             catch (Exception e)
@@ -267,7 +267,7 @@ namespace Dorveren.Cloud.Printing.LN
                     await OpenConnectionAsync();
                     // The same call object is reused for the retry, so its parameters are sent
                     // unchanged.
-                    await dllClient.ExecuteDLLAsync(dllToXML);
+                    await dllClient.ExecuteDLLAsync(dllCall);
                 }
                 catch (Exception e)
                 {

@@ -61,8 +61,7 @@ namespace Dorveren.Cloud.Printing.LN
             int index = 0;
             foreach (T printDestination in printDestinations)
             {
-                PrintDestination dest = printDestination as PrintDestination;
-                request.printerList[index] = PrinterInfo.Create(dest);
+                request.printerList[index] = PrinterInfo.Create(printDestination);
                 index++;
             }
 
@@ -149,9 +148,9 @@ namespace Dorveren.Cloud.Printing.LN
                             // Search for printers
                             directorySearcher.Filter = "(objectCategory=printQueue)";
 
-                            using (var queueisWriteOnly = directorySearcher.FindAll())
+                            using (var searchResults = directorySearcher.FindAll())
                             {
-                                foreach (SearchResult result in queueisWriteOnly)
+                                foreach (SearchResult result in searchResults)
                                 {
                                     var path = result.Properties["uncname"];
                                     if (path.Count > 0)

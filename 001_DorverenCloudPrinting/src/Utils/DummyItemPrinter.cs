@@ -14,7 +14,7 @@ namespace Dorveren.Cloud.Printing.Utils
 
         #region IPrintItemPrinter Members
 
-        public System.Xml.XmlNode Configuration { get; set; }
+        public XmlNode Configuration { get; set; }
 
         public PrintDestination PrintDestination { get; set; }
 
@@ -24,9 +24,9 @@ namespace Dorveren.Cloud.Printing.Utils
             string tempPath = Path.Combine(Path.GetTempPath(), fileName);
             log.DebugFormat("Printing item to file {0}", tempPath);
 
-            using (Stream systemFileStrem = new FileStream(tempPath, FileMode.Create))
+            using (Stream fileStream = new FileStream(tempPath, FileMode.Create))
             {
-                printItem.Contents.CopyTo(systemFileStrem);
+                printItem.Contents.CopyTo(fileStream);
             }
 
             return Task.FromResult(new PrintResult(true));

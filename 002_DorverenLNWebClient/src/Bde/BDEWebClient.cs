@@ -320,22 +320,22 @@ namespace Dorveren.LN.WebClient.Bde
 
 		private ControlArea DeserializeControlArea(XmlReader reader)
 		{
-			XmlSerializer errorSerializer = new XmlSerializer(typeof(ControlArea));
-			ControlArea controlArea =  errorSerializer.Deserialize(reader) as ControlArea;
+			XmlSerializer controlAreaSerializer = new XmlSerializer(typeof(ControlArea));
+			ControlArea controlArea =  controlAreaSerializer.Deserialize(reader) as ControlArea;
 			return controlArea;
 		}
 
 		private InformationArea DeserializeInformationArea(XmlReader reader)
 		{
-			XmlSerializer errorSerializer = new XmlSerializer(typeof(InformationArea));
-			InformationArea informationArea = errorSerializer.Deserialize(reader) as InformationArea;
+			XmlSerializer informationAreaSerializer = new XmlSerializer(typeof(InformationArea));
+			InformationArea informationArea = informationAreaSerializer.Deserialize(reader) as InformationArea;
 			return informationArea;
 		}
 
 		private List<T> DeserializeDataArea<T>(XmlReader reader, Type type)
 		{
 			List<T> response = new List<T>();
-			XmlSerializer errorSerializer = new XmlSerializer(type);
+			XmlSerializer dataAreaSerializer = new XmlSerializer(type);
 			// Emptiness must be checked before ReadStartElement, which consumes the start tag.
 			bool isEmpty = reader.IsEmptyElement;
 			reader.ReadStartElement();
@@ -346,7 +346,7 @@ namespace Dorveren.LN.WebClient.Bde
 				{
 					if (reader.IsStartElement())
 					{
-						T dataArea = (T)errorSerializer.Deserialize(reader.ReadSubtree());
+						T dataArea = (T)dataAreaSerializer.Deserialize(reader.ReadSubtree());
 						if (dataArea != null)
 						{
 							response.Add(dataArea);

@@ -80,23 +80,23 @@ namespace Adapter4Erp.impl.util.encryption
 
             int length = sbyteBA.Length;
             sbyte[] inBlock = new sbyte[BLOCKSIZE];
-            sbyte[] temp = new sbyte[BLOCKSIZE];
+            sbyte[] outBlock = new sbyte[BLOCKSIZE];
             int numberOfBlocks = (length - 1) / 16 + 1;
-            sbyte[] sessionKeyOut = new sbyte[numberOfBlocks * 16];
+            sbyte[] cipheredBlocks = new sbyte[numberOfBlocks * 16];
 
             for (int block = 0; block < numberOfBlocks; block++)
             {
                 blockCopy(inBlock, sbyteBA, block, 0);
                 for (int num = 0; num < NUMBERLOOPS; num++)
                 {
-                    temp = Twofish_Algorithm.blockEncrypt(inBlock, 0, sessionKey);
-                    blockCopy(inBlock, temp, 0, 0);
+                    outBlock = Twofish_Algorithm.blockEncrypt(inBlock, 0, sessionKey);
+                    blockCopy(inBlock, outBlock, 0, 0);
                 }
 
-                blockCopy(sessionKeyOut, temp, block, 1);
+                blockCopy(cipheredBlocks, outBlock, block, 1);
             }
 
-            return HexString.byteArray2HexString(sessionKeyOut);
+            return HexString.byteArray2HexString(cipheredBlocks);
         }
 
         /// <summary>
@@ -128,8 +128,8 @@ namespace Adapter4Erp.impl.util.encryption
             sbyte[] outBlock = new sbyte[BLOCKSIZE];
             sbyte[] inBlock = new sbyte[BLOCKSIZE];
 
-            int nrOfBocks = (length - 1) / BLOCKSIZE + 1;
-            for (int blockCount = 0; blockCount < nrOfBocks; blockCount++)
+            int nrOfBlocks = (length - 1) / BLOCKSIZE + 1;
+            for (int blockCount = 0; blockCount < nrOfBlocks; blockCount++)
             {
                 blockCopy(inBlock, cipheredBlocks, blockCount, 0);
                 for (int num = 0; num < NUMBERLOOPS; num++)
