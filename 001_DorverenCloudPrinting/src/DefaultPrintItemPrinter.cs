@@ -7,7 +7,7 @@ namespace Dorveren.Cloud.Printing
 {
   public class DefaultPrintItemPrinter : IPrintItemPrinter
   {
-    private static readonly ILog log = LogManager.GetLogger(typeof(Dorveren.Cloud.Printing.DefaultPrintItemPrinter));
+    private static readonly ILog log = LogManager.GetLogger(typeof(DefaultPrintItemPrinter));
 
     public XmlNode Configuration { get; set; }
     public PrintDestination PrintDestination { get; set; }

@@ -133,7 +133,6 @@ namespace Dorveren.Cloud.Printing
          //execute a command in the folder. we parse the command to split to command and arguments (separated by space)
          if (!string.IsNullOrEmpty(command))
          {
-            Action commandAction = null;
             var fileinfo = new FileInfo(fullFilename);
             long fileLen = fileinfo.Length;
             if (fileLen == 0)
@@ -147,25 +146,22 @@ namespace Dorveren.Cloud.Printing
             }
             else
             {
-               if (commandAction == null)
-               {
-                  commandAction = delegate
+               Action commandAction = delegate
+                  {
+                     CommandLine commandLine = new CommandLine(command);  //parse the command entered to determine actual 
+                     string commandPart = commandLine.Command;            //executable to run command against, and the
+                     string argumentsPart = commandLine.Arguments;        //optional arguments
+                     CommandStatus status = ExecuteCommand(commandPart, argumentsPart, fullFilename, timeout);
+                     if (!status.IsOK)
                      {
-                        CommandLine commandLine = new CommandLine(command);  //parse the command entered to determine actual 
-                        string commandPart = commandLine.Command;            //executable to run command against, and the
-                        string argumentsPart = commandLine.Arguments;        //optional arguments
-                        CommandStatus status = ExecuteCommand(commandPart, argumentsPart, fullFilename, timeout);
-                        if (!status.IsOK)
-                        {
-                           CopyFileToFailures(printItem.Printer.UNCPath, fileinfo.Name);
-                           return;
-                        }
-                        if (deleteFileAfterCommand)
-                        {
-                           File.Delete(fullFilename);
-                        }
-                     };
-               }
+                        CopyFileToFailures(printItem.Printer.UNCPath, fileinfo.Name);
+                        return;
+                     }
+                     if (deleteFileAfterCommand)
+                     {
+                        File.Delete(fullFilename);
+                     }
+                  };
                Task.Run(commandAction);
             }
          }

@@ -146,7 +146,7 @@ namespace Dorveren.Cloud.Printing
         /// <param name="uncPath">Printer path</param>
         public System.Printing.PrintQueueStatus GetPrinterStatus(string uncPath)
         {
-            var printer = new Dorveren.Cloud.Printing.Printer();
+            var printer = new Printer();
             printer.Initialize(uncPath);
             return printer.Status;
         }

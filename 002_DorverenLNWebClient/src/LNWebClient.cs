@@ -176,7 +176,6 @@ namespace Dorveren.LN.WebClient
             query.Append("&bdemethod=").Append(bdeMethod);
 
             StreamContent content = new StreamContent(requestStream);
-            long length = requestStream.Length;
 
 
             HttpResponseMessage response = await m_httpClient.PostAsync(query.ToString(), content);
@@ -214,8 +213,7 @@ namespace Dorveren.LN.WebClient
                 }
                 // The stream stays open: BDEWebClient reads the response from it after this
                 // returns.
-                var ret = new Bde.BDEResponse(stream, bdeErrorCode);
-                return ret;
+                return new Bde.BDEResponse(stream, bdeErrorCode);
             }
             // Only InternalServerError carries an XML error body; every other failure is raised by
             // EnsureSuccessStatusCode, so the final null return is not reached in practice.
@@ -256,7 +254,6 @@ namespace Dorveren.LN.WebClient
             // send get request, prepare 
             string query = "?method=dllcall";
             StreamContent content = new StreamContent(requestStream);
-            long length = requestStream.Length;
             HttpResponseMessage response = await m_httpClient.PostAsync(query, content);
 
             HttpContent respContent = response.Content;

@@ -331,9 +331,9 @@ namespace Dorveren.LN.WebClient
                     var dueTime = m_tokenResponse.ExpiresIn * 1000 / 2;
                     // Timer takes an int due time in milliseconds, so anything past Int32.MaxValue
                     // (about 24.8 days) is clamped rather than allowed to wrap negative.
-                    if (dueTime > (long)Int32.MaxValue)
+                    if (dueTime > Int32.MaxValue)
                     {
-                        dueTime = (long)Int32.MaxValue;
+                        dueTime = Int32.MaxValue;
                     }
                     // One-shot timer: the period is Infinite, and each successful refresh
                     // reschedules through HandleTokenResponse, so only one timer is live at a

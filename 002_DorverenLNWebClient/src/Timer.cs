@@ -11,9 +11,6 @@ namespace Dorveren.LN.WebClient
     /// </summary>
     internal sealed class Timer : CancellationTokenSource, IDisposable
     {
-
-        private static Action<Task, object> cachedContinuation;
-
         internal Timer(TimerCallback callback, object state, int dueTime, int period)
         {
             // OnlyOnRanToCompletion keeps the callback from running when the delay is cancelled by

@@ -75,9 +75,9 @@ namespace Dorveren.Cloud.Printing.LN
                         // open attempt.
                         try
                         {
-                        ValidateOAuth2Properties();
-                        oAuth2Handler.DoResourceOwnerGrant();
-                    }
+                            ValidateOAuth2Properties();
+                            oAuth2Handler.DoResourceOwnerGrant();
+                        }
                         catch (Exception ex)
                         {
                             oAuth2Handler.Dispose();
@@ -136,7 +136,7 @@ namespace Dorveren.Cloud.Printing.LN
             {
                 return;
             }
-            List<string> missing = new System.Collections.Generic.List<string>();
+            List<string> missing = new List<string>();
             if (oAuth2Handler.ServiceUser == null)
             {
                 missing.Add("ServiceUser");
@@ -163,7 +163,7 @@ namespace Dorveren.Cloud.Printing.LN
             }
             if (missing.Count > 0)
             {
-                System.Text.StringBuilder message = new System.Text.StringBuilder("Missing OAuth2 properties: ");
+                StringBuilder message = new StringBuilder("Missing OAuth2 properties: ");
                 foreach (string s in missing)
                 {
                     message.Append(s).Append(", ");

@@ -46,7 +46,7 @@ namespace Dorveren.Cloud.Printing.LN
         /// <summary>
         /// With no configuration node every setting stays null.
         /// </summary>
-        private void Init(System.Xml.XmlNode connectionConfig)
+        private void Init(XmlNode connectionConfig)
         {
             if (connectionConfig == null)
             {
@@ -55,7 +55,7 @@ namespace Dorveren.Cloud.Printing.LN
 
             // Settings come only from the lnConnection element of the item retriever whose type is
             // LNPrintItemRetriever; if that element is missing, every setting stays null.
-            System.Xml.XmlNode connSection = connectionConfig.SelectSingleNode("./itemRetriever[@type='Dorveren.Cloud.Printing.LN.LNPrintItemRetriever']/lnConnection");
+            XmlNode connSection = connectionConfig.SelectSingleNode("./itemRetriever[@type='Dorveren.Cloud.Printing.LN.LNPrintItemRetriever']/lnConnection");
 
             AuthenticationType = ReadNodeValue(connSection, "./authenticationType");
 
@@ -75,7 +75,7 @@ namespace Dorveren.Cloud.Printing.LN
             // lnConnection element.
             if (connectionConfig.Attributes != null)
             {
-                System.Xml.XmlAttribute nameAttr = connectionConfig.Attributes["name"];
+                XmlAttribute nameAttr = connectionConfig.Attributes["name"];
                 if (nameAttr != null)
                 {
                     ConnectionName = nameAttr.Value;

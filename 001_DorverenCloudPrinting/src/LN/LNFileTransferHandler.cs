@@ -185,7 +185,7 @@ namespace Dorveren.Cloud.Printing.LN
         if (!DeleteFileFromDownloadArea(downloadedTempFile))
         {
           failures.Add(folder, filePath, downloadedTempFile);
-        };
+        }
       }
       catch (Exception e)
       {

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Dorveren.LN.WebClient.Dll;
-using Dorveren.Cloud.Printing;
 using System.Xml;
 using System.IO;
 using System.Xml.Serialization;

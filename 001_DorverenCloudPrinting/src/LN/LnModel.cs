@@ -1,4 +1,3 @@
-using Dorveren.Cloud.Printing.LN;
 using System.Xml.Serialization;
 
 namespace Dorveren.Cloud.Printing.LN

@@ -81,7 +81,6 @@ namespace Dorveren.LN.WebClient.Bde
 		{
 			DataAreaReceived readCallback = null;
 			var controlArea = CreateControlArea(bdeData);
-			var model = bdeData.BdeModel;
 			
 			var responseMessage = new BDEResponseData<T>();
 			

@@ -67,11 +67,9 @@ namespace Adapter4Erp.impl.util.encryption
             }
 
             Object sessionKey;
-            sbyte[] tmp;
             try
             {
-                tmp = HexString.hexString2ByteArray(hexKey);
-                sessionKey = Twofish_Algorithm.makeKey(tmp);
+                sessionKey = Twofish_Algorithm.makeKey(HexString.hexString2ByteArray(hexKey));
             }
             catch (ArgumentException)
             {
