@@ -79,7 +79,7 @@ namespace Dorveren.Cloud.Printing
 
             foreach (XmlNode connectionConfig in configuration.GetXmlNodes("./connection[@name]"))
             {
-                connectionIDs.Add(((XmlElement)connectionConfig).GetAttribute("name"));
+                connectionIDs.Add(((XmlElement)connectionConfig).GetAttribute(Constants.ATTR_NAME));
             }
 
             return connectionIDs;

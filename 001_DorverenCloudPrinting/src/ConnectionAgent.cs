@@ -116,7 +116,7 @@ namespace Dorveren.Cloud.Printing
             this.connectionID = connectionID;
             connectionConfiguration = connectionConfig;
 
-            var enabled = ((XmlElement)connectionConfig).GetAttribute("enabled");
+            var enabled = ((XmlElement)connectionConfig).GetAttribute(Constants.ATTR_ENABLED);
             // The connection is enabled unless the attribute is literally "false", in any case. A
             // missing attribute counts as enabled.
             if (!bool.FalseString.Equals(enabled, StringComparison.OrdinalIgnoreCase))
@@ -125,10 +125,10 @@ namespace Dorveren.Cloud.Printing
                 fileTransferHandler = new LN.LNFileTransferHandler(connectionConfig);
             }
 
-            var allPrinters = ((XmlElement)connectionConfig).GetAttribute("allPrinters");
+            var allPrinters = ((XmlElement)connectionConfig).GetAttribute(Constants.ATTR_ALL_PRINTERS);
             handleAllPrinters = bool.TrueString.Equals(allPrinters, StringComparison.OrdinalIgnoreCase);
 
-            var pollingIntervalString = ((XmlElement)connectionConfig).GetAttribute("pollingInterval");
+            var pollingIntervalString = ((XmlElement)connectionConfig).GetAttribute(Constants.ATTR_POLLING_INTERVAL);
             if (!string.IsNullOrEmpty(pollingIntervalString))
             {
                 try
@@ -144,7 +144,7 @@ namespace Dorveren.Cloud.Printing
                 }
             }
 
-            var keepOpenString = ((XmlElement)connectionConfig).GetAttribute("keepOpen");
+            var keepOpenString = ((XmlElement)connectionConfig).GetAttribute(Constants.ATTR_KEEP_OPEN);
             keepOpen = bool.TrueString.Equals(keepOpenString, StringComparison.OrdinalIgnoreCase);
 
             InitializeTransferFolders();
@@ -158,11 +158,11 @@ namespace Dorveren.Cloud.Printing
             foreach (var element in transferFolderElements.OfType<XmlElement>())
             {
                 TransferFolder folder = null;
-                if (element.Name.Equals("downloadFolder"))
+                if (element.Name.Equals(Constants.TAG_DOWNLOAD_FOLDER))
                 {
                     folder = new DownloadFolder(element);
                 }
-                else if (element.Name.Equals("uploadFolder"))
+                else if (element.Name.Equals(Constants.TAG_UPLOAD_FOLDER))
                 {
                     folder = new UploadFolder(element);
                 }
@@ -389,12 +389,12 @@ namespace Dorveren.Cloud.Printing
             var printDestinationElements = connectionConfiguration.SelectNodes("./printer[@path] | ./fileShare[@path]");
             foreach (XmlNode printDestElement in printDestinationElements)
             {
-                var enabled = ((XmlElement)printDestElement).GetAttribute("enabled");
+                var enabled = ((XmlElement)printDestElement).GetAttribute(Constants.ATTR_ENABLED);
                 // GetAttribute returns an empty string for a missing attribute, never null. So
                 // only an explicit "false", in any case, disables the destination.
                 var isEnabled = enabled == null || !enabled.Equals(bool.FalseString, StringComparison.InvariantCultureIgnoreCase);
-                var path = ((XmlElement) printDestElement).GetAttribute("path");
-                var isPrinter = printDestElement.Name.Equals("printer");
+                var path = ((XmlElement) printDestElement).GetAttribute(Constants.ATTR_PATH);
+                var isPrinter = printDestElement.Name.Equals(Constants.TAG_PRINTER);
 
                 // The path is the key. A destination that already exists only has its enabled flag
                 // updated, and its cached state is kept.

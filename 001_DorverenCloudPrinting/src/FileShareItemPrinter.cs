@@ -186,7 +186,7 @@ namespace Dorveren.Cloud.Printing
 
       private static void CopyFileToFailures(string sharePath, string fileName)
       {
-         var failuresDir = Directory.CreateDirectory(Path.Combine(sharePath, "failures"));
+         var failuresDir = Directory.CreateDirectory(Path.Combine(sharePath, Constants.FAILURES_FOLDER));
          var sourceFile = Path.Combine(sharePath, fileName);
          var destFile = Path.Combine(failuresDir.FullName, fileName);
          try
@@ -223,26 +223,26 @@ namespace Dorveren.Cloud.Printing
          XmlNode attrNode = null;
 
          //overwrite existing
-         attrNode = Configuration.SelectSingleNode(string.Format(attrChecker, "overwriteExisting"));
+         attrNode = Configuration.SelectSingleNode(string.Format(attrChecker, Constants.ATTR_OVERWRITE_EXISTING));
          if (attrNode == null)
          {
             overwriteExisting = false;
          }
          else
          {
-            string tempOverwriteExisting = ((XmlElement)attrNode).GetAttribute("overwriteExisting");
+            string tempOverwriteExisting = ((XmlElement)attrNode).GetAttribute(Constants.ATTR_OVERWRITE_EXISTING);
             overwriteExisting = (tempOverwriteExisting == null || !tempOverwriteExisting.Equals(bool.FalseString, StringComparison.InvariantCultureIgnoreCase));
          }
 
          //command
-         attrNode = Configuration.SelectSingleNode(string.Format(attrChecker, "command"));
+         attrNode = Configuration.SelectSingleNode(string.Format(attrChecker, Constants.ATTR_COMMAND));
          if (attrNode == null)
          {
             command = "";
          }
          else
          {
-            string eCommand = ((XmlElement)attrNode).GetAttribute("command");
+            string eCommand = ((XmlElement)attrNode).GetAttribute(Constants.ATTR_COMMAND);
             if (!string.IsNullOrEmpty(eCommand))
             {
                // use SecurityElement to 'decode' encoded values
@@ -253,23 +253,23 @@ namespace Dorveren.Cloud.Printing
          }
 
          //deleteFileAfterCommand
-         attrNode = Configuration.SelectSingleNode(string.Format(attrChecker, "deleteFileAfterCommand"));
+         attrNode = Configuration.SelectSingleNode(string.Format(attrChecker, Constants.ATTR_DELETE_FILE_AFTER_COMMAND));
          if (attrNode == null)
          {
             deleteFileAfterCommand = false;
          }
          else
          {
-            string tempdeleteFileAfterCommand = ((XmlElement)attrNode).GetAttribute("deleteFileAfterCommand");
+            string tempdeleteFileAfterCommand = ((XmlElement)attrNode).GetAttribute(Constants.ATTR_DELETE_FILE_AFTER_COMMAND);
             deleteFileAfterCommand = (bool.TrueString.Equals(tempdeleteFileAfterCommand, StringComparison.InvariantCultureIgnoreCase));
          }
 
          // command timeout
          timeout = -10;
-         attrNode = Configuration.SelectSingleNode(string.Format(attrChecker, "commandTimeout"));
+         attrNode = Configuration.SelectSingleNode(string.Format(attrChecker, Constants.ATTR_COMMAND_TIMEOUT));
          if (attrNode != null)
          {
-            string commandTimeout = ((XmlElement)attrNode).GetAttribute("commandTimeout");
+            string commandTimeout = ((XmlElement)attrNode).GetAttribute(Constants.ATTR_COMMAND_TIMEOUT);
             if (!Int32.TryParse(commandTimeout, out timeout))
             {
                log.Error("Unable to parse 'commandTimeout' value");

@@ -9,7 +9,7 @@ namespace Dorveren.Cloud.Printing
     {
         private const string DEFAULT_ITEMPRINTER_TYPE = "Dorveren.Cloud.Printing.DefaultPrintItemPrinter";
         private string xpathItemPrinterType = String.Format("./{0}[@{2}='{3}']/{4}[@{5}]|./{1}[@{2}='{3}']/{4}[@{5}]",
-                                            "printer", "fileShare", "path", "{0}", "itemPrinter", "type");
+                                            Constants.TAG_PRINTER, Constants.TAG_FILESHARE, Constants.ATTR_PATH, "{0}", Constants.TAG_ITEMPRINTER, Constants.ATTR_TYPE);
         private static readonly ILog log = LogManager.GetLogger(typeof(PrintItemPrinterPool));
 
         private static PrintItemPrinterPool pool = new PrintItemPrinterPool();
@@ -63,7 +63,7 @@ namespace Dorveren.Cloud.Printing
             {
                 if (node != null)
                 {
-                    printerTypeName = ((XmlElement)node).GetAttribute("type");
+                    printerTypeName = ((XmlElement)node).GetAttribute(Constants.ATTR_TYPE);
                 }
 
                 try

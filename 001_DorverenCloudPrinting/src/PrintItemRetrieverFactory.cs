@@ -30,7 +30,7 @@ namespace Dorveren.Cloud.Printing
             // if a type was specified, create it and use as our retriever. otherwise use default.
             if (itemRetrieverNode != null)
             {
-                retrieverTypeName = ((XmlElement)itemRetrieverNode).GetAttribute("type");
+                retrieverTypeName = ((XmlElement)itemRetrieverNode).GetAttribute(Constants.ATTR_TYPE);
             }
 
             try

@@ -42,12 +42,12 @@ namespace Dorveren.Cloud.Printing.LN
             {
                 switch (ConnectionParameters.AuthenticationType)
                 {
-                    case "OAuth2":
+                    case Constants.AUTHENTICATION_TYPE_OAUTH2:
                         // The settings file is parsed dynamically, so a missing member reads as
                         // null rather than failing here.
                         dynamic ionapi = Newtonsoft.Json.JsonConvert.DeserializeObject(ConnectionParameters.IonapiJson);
                         String baseurl = ionapi.iu;
-                        webClient = new LNWebClient(baseurl, "DorverenCloudPrinting");
+                        webClient = new LNWebClient(baseurl, Constants.APPLICATION_NAME);
                         webClient.Company = 0;
                         string environment = ConnectionParameters.Environment;
                         if (!String.IsNullOrEmpty(environment))
@@ -88,7 +88,7 @@ namespace Dorveren.Cloud.Printing.LN
                         }
                         break;
                     default:
-                        webClient = new LNWebClient(ConnectionParameters.BaseURL, "DorverenCloudPrinting");
+                        webClient = new LNWebClient(ConnectionParameters.BaseURL, Constants.APPLICATION_NAME);
                         webClient.Company = 0;
                         webClient.Environment = ConnectionParameters.Environment;
                         webClient.Command = ConnectionParameters.Command;

@@ -75,7 +75,7 @@ namespace Dorveren.Cloud.Printing.LN
             // lnConnection element.
             if (connectionConfig.Attributes != null)
             {
-                XmlAttribute nameAttr = connectionConfig.Attributes["name"];
+                XmlAttribute nameAttr = connectionConfig.Attributes[Constants.ATTR_NAME];
                 if (nameAttr != null)
                 {
                     ConnectionName = nameAttr.Value;

@@ -79,8 +79,8 @@ namespace Adapter4Erp.impl.util.encryption
             int length = sbyteBA.Length;
             sbyte[] inBlock = new sbyte[BLOCKSIZE];
             sbyte[] outBlock = new sbyte[BLOCKSIZE];
-            int numberOfBlocks = (length - 1) / 16 + 1;
-            sbyte[] cipheredBlocks = new sbyte[numberOfBlocks * 16];
+            int numberOfBlocks = (length - 1) / BLOCKSIZE + 1;
+            sbyte[] cipheredBlocks = new sbyte[numberOfBlocks * BLOCKSIZE];
 
             for (int block = 0; block < numberOfBlocks; block++)
             {
