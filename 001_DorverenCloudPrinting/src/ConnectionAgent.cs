@@ -74,9 +74,8 @@ namespace Dorveren.Cloud.Printing
                         var transferTask = ProcessTransferFoldersAsync();
 
                         var taskList = new List<Task>();
-                        // UpdateAvailabilitiesAsync and ProcessTransferFoldersAsync can return null.
-                        // Passing null to Task.WhenAll would throw, so only non-null tasks are
-                        // collected.
+                        // ProcessTransferFoldersAsync can return null. Passing null to Task.WhenAll
+                        // would throw, so only non-null tasks are collected.
                         if (processTask != null)
                         {
                             taskList.Add(processTask);
@@ -470,9 +469,8 @@ namespace Dorveren.Cloud.Printing
                     }
                 });
             }
-            // The caller never awaits availability checks, because this method always returns
-            // null, even when it started a task. Results reach ProcessItemsAsync only through
-            // MayBeAvailable.
+            // Null while the previous check still runs. The caller never awaits availability
+            // checks; results reach ProcessItemsAsync only through MayBeAvailable.
             return null;
         }
 
