@@ -75,16 +75,16 @@ namespace Dorveren.Cloud.Printing.LN
             StartBusy();
             try
             {
-                CallInfo<T> arg0 = new CallInfo<T>(request);
-                CallResult<V> arg1 = new CallResult<V>() { Scope = ParameterScope.INOUT };
+                CallInfo<T> callInfo = new CallInfo<T>(request);
+                CallResult<V> callResult = new CallResult<V>() { Scope = ParameterScope.INOUT };
                 // Opening happens on every call, so each send also works after a close.
                 await connection.OpenConnectionAsync();
 
                 await connection.ExecuteDLLFunctionAsync(
                     "ottrpidllprtitm", "ttrpi.dllprtitm.execute.method",
                     null,
-                    arg0, arg1);
-                return arg1.Value;
+                    callInfo, callResult);
+                return callResult.Value;
             }
             finally
             { EndBusy(); }
@@ -100,15 +100,15 @@ namespace Dorveren.Cloud.Printing.LN
             StartBusy();
             try
             {
-                CallInfo<T> arg0 = new CallInfo<T>(request);
-                CallResult<V> arg1 = new CallResult<V>() { Scope = ParameterScope.INOUT };
+                CallInfo<T> callInfo = new CallInfo<T>(request);
+                CallResult<V> callResult = new CallResult<V>() { Scope = ParameterScope.INOUT };
                 await connection.OpenConnectionAsync();
 
                 await connection.ExecuteDLLFunctionAsync(
                     "ottdllsvcfilexf", "ttdll.svcfilexf.handle.request",
                     null,
-                    arg0, arg1);
-                return arg1.Value;
+                    callInfo, callResult);
+                return callResult.Value;
             }
             finally
             { EndBusy(); }
@@ -195,8 +195,8 @@ namespace Dorveren.Cloud.Printing.LN
             base.WriteXml(writer);
             if (this.Value != null)
             {
-                XmlSerializer ls = new XmlSerializer(typeof(T), "");
-                ls.Serialize(writer, this.Value, LNMessageHandler.Namespaces);
+                XmlSerializer serializer = new XmlSerializer(typeof(T), "");
+                serializer.Serialize(writer, this.Value, LNMessageHandler.Namespaces);
             }
         }
 
@@ -205,8 +205,8 @@ namespace Dorveren.Cloud.Printing.LN
             base.ReadXml(reader);
             // Steps past the wrapper element so the serializer starts on the payload itself.
             reader.ReadStartElement();
-            XmlSerializer ls = new XmlSerializer(typeof(T), "");
-            this.Value = (T)ls.Deserialize(reader);
+            XmlSerializer serializer = new XmlSerializer(typeof(T), "");
+            this.Value = (T)serializer.Deserialize(reader);
         }
     }
 
