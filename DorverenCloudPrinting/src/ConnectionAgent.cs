@@ -660,13 +660,14 @@ namespace Dorveren.Cloud.Printing
         {
             log.DebugFormat("Retrieving files in upload folder '{0}'", folder.Name);
             var fileList = new List<string>();
-            // The full paths are resolved here, so the prefix and equality checks in
-            // AddFilesToListRecursively compare paths of the same form.
+            // The full paths are resolved here, and the archive's trailing separator dropped, so
+            // the prefix and equality checks in AddFilesToListRecursively compare paths of the
+            // same form.
             var folderPath = Path.GetFullPath(folder.SourceFolder);
             var archivePath = folder.ArchiveFolder;
             if (!string.IsNullOrEmpty(archivePath))
             {
-                archivePath = Path.GetFullPath(folder.ArchiveFolder);
+                archivePath = Path.GetFullPath(folder.ArchiveFolder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
             }
             AddFilesToListRecursively(folderPath, archivePath, fileList);
             log.DebugFormat("Found {0} files in upload folder '{1}'", fileList.Count, folder.Name);

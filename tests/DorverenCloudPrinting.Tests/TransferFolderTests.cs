@@ -62,20 +62,24 @@ namespace DorverenCloudPrinting.Tests
             {
                 string appData = Path.Combine(server.Data, "appdata");
                 Write(appData, "in/a.txt", "already there");
-                string source = TestServer.NewFolder("uploads"), plain = TestServer.NewFolder("uploads");
+                string source = TestServer.NewFolder("uploads"), plain = TestServer.NewFolder("uploads"), third = TestServer.NewFolder("uploads");
                 Write(source, "a.txt", "a");
                 Write(source, "sub/c.txt", "c");
                 Write(source, "tool.exe", "executable");
                 Write(source, "archive/old.txt", "archived before");
                 string open = Write(source, "open.txt", "being written");
                 Write(plain, "p.txt", "p");
+                Write(third, "t.txt", "t");
+                Write(third, "archive/old.txt", "archived before");
 
                 using (new FileStream(open, FileMode.Open, FileAccess.ReadWrite, System.IO.FileShare.ReadWrite))
                 {
                     PrintingTests.Run(server.Connection(
                         "<uploadFolder name='u1' overwrite='false'><source>" + source + "</source><target>in</target><archive>" + Path.Combine(source, "archive") + "</archive></uploadFolder>" +
-                        "<uploadFolder name='u2' archive='false'><source>" + plain + "/</source><target>plain</target></uploadFolder>"),
-                        () => File.Exists(Path.Combine(source, "archive", "sub", "c.txt")) && !File.Exists(Path.Combine(plain, "p.txt")));
+                        "<uploadFolder name='u2' archive='false'><source>" + plain + "/</source><target>plain</target></uploadFolder>" +
+                        "<uploadFolder name='u3'><source>" + third + "</source><target>third</target><archive>" + third + "/archive/</archive></uploadFolder>"),
+                        () => File.Exists(Path.Combine(source, "archive", "sub", "c.txt")) && !File.Exists(Path.Combine(plain, "p.txt"))
+                              && File.Exists(Path.Combine(third, "archive", "t.txt")));
                 }
 
                 Assert.Equal("already there", File.ReadAllText(Path.Combine(appData, "in", "a.txt")));
@@ -87,6 +91,8 @@ namespace DorverenCloudPrinting.Tests
                 Assert.True(File.Exists(Path.Combine(source, "tool.exe")));
                 Assert.True(File.Exists(open));
                 Assert.False(Directory.Exists(Path.Combine(source, "archive", "archive")));
+                // an archive written with a trailing separator is left out as well
+                Assert.Equal(new[] { Path.Combine(appData, "third", "t.txt") }, Directory.GetFiles(Path.Combine(appData, "third"), "*", SearchOption.AllDirectories));
             }
         }
 
