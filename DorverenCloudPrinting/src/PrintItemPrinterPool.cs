@@ -8,7 +8,7 @@ namespace Dorveren.Cloud.Printing
     public class PrintItemPrinterPool
     {
         private const string DEFAULT_ITEMPRINTER_TYPE = "Dorveren.Cloud.Printing.DefaultPrintItemPrinter";
-        private string xpathItemPrinterType = String.Format("./{0}[@{2}='{3}']/{4}[@{5}]|./{1}[@{2}='{3}']/{4}[@{5}]",
+        private string xpathItemPrinterType = String.Format("./{0}[@{2}={3}]/{4}[@{5}]|./{1}[@{2}={3}]/{4}[@{5}]",
                                             Constants.TAG_PRINTER, Constants.TAG_FILESHARE, Constants.ATTR_PATH, "{0}", Constants.TAG_ITEMPRINTER, Constants.ATTR_TYPE);
         private static readonly ILog log = LogManager.GetLogger(typeof(PrintItemPrinterPool));
 
@@ -53,7 +53,7 @@ namespace Dorveren.Cloud.Printing
 
             string printerTypeName = DEFAULT_ITEMPRINTER_TYPE;
 
-            string xpath = String.Format(this.xpathItemPrinterType, printDestination.UNCPath);
+            string xpath = String.Format(this.xpathItemPrinterType, FileShareItemPrinter.ToXPathLiteral(printDestination.UNCPath));
             XmlNode node = connectionConfig.SelectSingleNode(xpath);
             if ((node == null) && (printDestination is FileShare))
             {

@@ -183,7 +183,7 @@ namespace DorverenCloudPrinting.Tests
         private static PrintResult Deliver(string share, string attributes, string name, string content)
         {
             var config = new XmlDocument();
-            config.LoadXml("<connection><fileShare path='" + share + "' " + attributes + "/></connection>");
+            config.LoadXml("<connection><fileShare path=\"" + share + "\" " + attributes + "/></connection>");
             PrintDestination destination = PrintDestinationCache.Instance.GetPrintDestination(share, false);
             IPrintItemPrinter printer = PrintItemPrinterPool.Instance.GetItemPrinter(destination, config.DocumentElement);
             return printer.PrintAsync(Item(destination, name, content)).Result;
@@ -192,9 +192,11 @@ namespace DorverenCloudPrinting.Tests
         [Fact]
         public void FileSharesNumberNewNamesUnlessOverwriting()
         {
-            string numbered = TestServer.NewFolder("share"), overwritten = TestServer.NewFolder("share");
+            // a share path may hold an apostrophe
+            string numbered = TestServer.NewFolder("share"), overwritten = Path.Combine(TestServer.NewFolder("share"), "owner's");
             foreach (string share in new[] { numbered, overwritten })
             {
+                Directory.CreateDirectory(share);
                 File.WriteAllText(Path.Combine(share, "doc.txt"), "old");
             }
 
