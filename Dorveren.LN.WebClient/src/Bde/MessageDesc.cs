@@ -41,9 +41,9 @@ namespace Dorveren.LN.WebClient.Bde {
         }
 
         [XmlIgnore]
-        static readonly Char[] s_separator1 = new Char[] { ',' };
+        static readonly Char[] s_identifierSeparator = new Char[] { ',' };
         [XmlIgnore]
-        static readonly Char[] s_separator2 = new Char[] { '=' };
+        static readonly Char[] s_valueSeparator = new Char[] { '=' };
 
         /// <summary>
         /// "Identifiers: a=1, b" gives (a,1) and (b,""); keys and values are trimmed, empty entries
@@ -51,14 +51,14 @@ namespace Dorveren.LN.WebClient.Bde {
         /// </summary>
         private void ParseIdentifiers() {
             { 
-                String[] splitted1 = MessageText.Substring(IDENTIFIERS.Length).Trim().Split(s_separator1, StringSplitOptions.RemoveEmptyEntries);
-                if (splitted1 != null && splitted1.Length > 0) {
+                String[] identifiers = MessageText.Substring(IDENTIFIERS.Length).Trim().Split(s_identifierSeparator, StringSplitOptions.RemoveEmptyEntries);
+                if (identifiers != null && identifiers.Length > 0) {
                     m_identifiers = new List<KeyValuePair<String, String>>();
-                    foreach(String str1 in splitted1) {
-                        String[] splitted2 = str1.Split(s_separator2, StringSplitOptions.RemoveEmptyEntries);
-                        if (splitted2 != null && splitted2.Length > 0) {
-                            String val = splitted2.Length > 1? splitted2[1]: "";
-                            KeyValuePair<String, String> pair = new KeyValuePair<String, String>(splitted2[0].Trim(), val.Trim());
+                    foreach(String identifier in identifiers) {
+                        String[] keyAndValue = identifier.Split(s_valueSeparator, StringSplitOptions.RemoveEmptyEntries);
+                        if (keyAndValue != null && keyAndValue.Length > 0) {
+                            String val = keyAndValue.Length > 1? keyAndValue[1]: "";
+                            KeyValuePair<String, String> pair = new KeyValuePair<String, String>(keyAndValue[0].Trim(), val.Trim());
                             m_identifiers.Add(pair);
                         }
                     }

@@ -31,8 +31,8 @@ namespace Dorveren.LN.WebClient.Bde
         public static LogicalExpression Create(LogicalOperator oper, params BDEExpression[] expressions)
         {
             var exp = new LogicalExpression() { Operator = oper };
-            foreach (var exp1 in expressions)
-                exp.AddExpression(exp1);
+            foreach (var operand in expressions)
+                exp.AddExpression(operand);
             return exp;
         }
 

@@ -219,12 +219,12 @@ namespace Dorveren.Cloud.Printing.LN
 
                 Task<Stream> response2 = MessageHandler.DownloadFromServerAsync(resp1.printItem.filename);
                 response2.Wait();
-                Stream fs = response2.Result;
+                Stream contents = response2.Result;
 
                 log.DebugFormat("Download completed for item '{0}'", id);
                 // remove downloaded temp file from webui
                 DestroyPrintItemTempFile(resp1.printItem.filename);
-                return resp1.printItem.ToPrintItem(fs);
+                return resp1.printItem.ToPrintItem(contents);
             }
             // ignore download failures - we'll retry using an alternative file transfer method
             catch
