@@ -709,8 +709,7 @@ namespace Dorveren.LN.WebClient
             XmlSerializer errSerializer = new XmlSerializer(typeof(ErrorResponse));
             using (Stream stream = await content.ReadAsStreamAsync())
             {
-                var eresp = errSerializer.Deserialize(stream) as ErrorResponse;
-                return eresp;
+                return errSerializer.Deserialize(stream) as ErrorResponse;
             }
         }
 

@@ -22,8 +22,7 @@ namespace Dorveren.Cloud.Printing
        {
          PrintDestination printer = printItem.Printer;
          log.InfoFormat("Sending print item to print destination {0}", printer.UNCPath);
-         PrintResult result = RawPrinterHelper.SendStreamToPrinter(printer.UNCPath, printItem.Contents);
-         return result;
+         return RawPrinterHelper.SendStreamToPrinter(printer.UNCPath, printItem.Contents);
        });
     }
   }

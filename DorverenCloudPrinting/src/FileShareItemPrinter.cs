@@ -31,8 +31,7 @@ namespace Dorveren.Cloud.Printing
             delegate
             {
                log.InfoFormat("Sending item to file share {0}", PrintDestination.UNCPath);
-               PrintResult result = PublishToShare(overwriteExisting, command, deleteFileAfterCommand, printItem, timeout);
-               return result;
+               return PublishToShare(overwriteExisting, command, deleteFileAfterCommand, printItem, timeout);
             });
       }
 
@@ -134,8 +133,7 @@ namespace Dorveren.Cloud.Printing
          if (!string.IsNullOrEmpty(command))
          {
             var fileinfo = new FileInfo(fullFilename);
-            long fileLen = fileinfo.Length;
-            if (fileLen == 0)
+            if (fileinfo.Length == 0)
             {
                log.WarnFormat("Command execution will be skipped for empty file '{0}'", fullFilename);
 

@@ -92,8 +92,7 @@ namespace Dorveren.Cloud.Printing
         {
             LNConnectionParameters connParams = new LNConnectionParameters(connData.AuthenticationType, connData.BaseURL,
                 connData.Environment, connData.Username, connData.EncryptedPassword, connData.Command, connData.IonapiJson, connData.ConnectionName);
-            LNConnection connection = new LNConnection(connParams);
-            return connection;
+            return new LNConnection(connParams);
         }
 
         /// <summary>

@@ -320,15 +320,13 @@ namespace Dorveren.LN.WebClient.Bde
 		private ControlArea DeserializeControlArea(XmlReader reader)
 		{
 			XmlSerializer controlAreaSerializer = new XmlSerializer(typeof(ControlArea));
-			ControlArea controlArea =  controlAreaSerializer.Deserialize(reader) as ControlArea;
-			return controlArea;
+			return controlAreaSerializer.Deserialize(reader) as ControlArea;
 		}
 
 		private InformationArea DeserializeInformationArea(XmlReader reader)
 		{
 			XmlSerializer informationAreaSerializer = new XmlSerializer(typeof(InformationArea));
-			InformationArea informationArea = informationAreaSerializer.Deserialize(reader) as InformationArea;
-			return informationArea;
+			return informationAreaSerializer.Deserialize(reader) as InformationArea;
 		}
 
 		private List<T> DeserializeDataArea<T>(XmlReader reader, Type type)

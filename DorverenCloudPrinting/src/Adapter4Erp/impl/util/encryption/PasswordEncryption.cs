@@ -16,8 +16,7 @@ namespace Adapter4Erp.impl.util.encryption
         {
             try
             {
-                string encryptedPassword = BlockEncryption.Encrypt(pPlainPassword, mEncryptionKey);
-                return encryptedPassword;
+                return BlockEncryption.Encrypt(pPlainPassword, mEncryptionKey);
             }
             catch (Exception ex)
             {
@@ -33,8 +32,7 @@ namespace Adapter4Erp.impl.util.encryption
         {
             try
             {
-                string decryptedPassword = BlockEncryption.DecryptToString(pEncryptedPassword, mEncryptionKey);
-                return decryptedPassword;
+                return BlockEncryption.DecryptToString(pEncryptedPassword, mEncryptionKey);
             }
             catch (Exception ex)
             {
