@@ -96,7 +96,7 @@ namespace Adapter4Erp.impl.util.encryption
                 */
             for (sbyte i = 0; i < 16; i++)
             {
-                if (HEX_DIGITS_STR[(byte)i] == c)
+                if (HEX_DIGITS_STR[i] == c)
                 {
                     return i;
                 }
