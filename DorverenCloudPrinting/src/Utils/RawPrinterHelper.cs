@@ -17,7 +17,7 @@ namespace Dorveren.Cloud.Printing.Utils
                 string[] parts = uncPath.Split(new char[] { '\\' }, 2, StringSplitOptions.RemoveEmptyEntries);
                 using (PrintServer printServer = new PrintServer("\\\\" + parts[0]))
                 using (PrintQueue printQueue = new PrintQueue(printServer, parts[1], PrintSystemDesiredAccess.UsePrinter))
-                using (PrintSystemJobInfo job = printQueue.AddJob("DorverenCloudPrinting"))
+                using (PrintSystemJobInfo job = printQueue.AddJob(Constants.APPLICATION_NAME))
                 {
                     stream.CopyTo(job.JobStream);
                     job.JobStream.Close();
